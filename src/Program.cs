@@ -247,6 +247,49 @@ namespace NetAssemblyInfo
             out uint pcAssemblies);
     }
 
+    [ComImport]
+    [Guid("6eaf5ace-7917-4f3c-b129-e046a9704766")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IReferenceIdentity
+    {
+        //STDAPI GetAttribute(
+        //  [in]  LPCWSTR Namespace,            // The attribute's namespace, or NULL.
+        //  [in]  LPCWSTR Name,                 // The attribute's name.
+        //  [out] LPWSTR *Value);               // The attribute's value, or NULL when it has none.
+        [return: MarshalAs(UnmanagedType.LPWStr)]
+        string GetAttribute(
+            [In] [MarshalAs(UnmanagedType.LPWStr)] string Namespace,
+            [In] [MarshalAs(UnmanagedType.LPWStr)] string Name);
+    }
+
+    [ComImport]
+    [Guid("809C652E-7396-11D2-9771-00A0C9B4D50C")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    public interface IMetaDataDispenser
+    {
+        //STDAPI DefineScope(
+        //  [in]  REFCLSID rclsid,              // What version to create.
+        //  [in]  DWORD    dwCreateFlags,       // Flags on the create.
+        //  [in]  REFIID   riid,                // The interface desired.
+        //  [out] IUnknown **ppIUnk);           // Return interface on success.
+        void DefineScope(
+            [In] ref Guid rclsid,
+            [In] uint dwCreateFlags,
+            [In] ref Guid riid,
+            [MarshalAs(UnmanagedType.IUnknown)] out Object ppIUnk);
+
+        //STDAPI OpenScope(
+        //  [in]  LPCWSTR  szScope,             // The scope to open.
+        //  [in]  DWORD    dwOpenFlags,         // Open mode flags.
+        //  [in]  REFIID   riid,                // The interface desired.
+        //  [out] IUnknown **ppIUnk);           // Return interface on success.
+        void OpenScope(
+            [In] [MarshalAs(UnmanagedType.LPWStr)] string szScope,
+            [In] CorOpenFlags dwOpenFlags,
+            [In] ref Guid riid,
+            [MarshalAs(UnmanagedType.IUnknown)] out Object ppIUnk);
+    }
+
     /// <summary>
     /// Masked fields such as visibility, layout and string format hold one value each. Read them
     /// with the mask, for example (attr &amp; tdVisibilityMask) == tdNestedPrivate.
