@@ -77,7 +77,7 @@ namespace NetAssemblyInfo
             [MarshalAs(UnmanagedType.LPWStr), Out] StringBuilder szName,
             [In] uint cchName,
             out uint pchName,
-            [MarshalAs(UnmanagedType.LPStruct), Out] out ASSEMBLYMETADATA pMetaData,
+            out ASSEMBLYMETADATA pMetaData,
             out CorAssemblyFlags pdwAssemblyFlags);
 
         //STDAPI GetAssemblyRefProps(
