@@ -23,7 +23,7 @@ typedef struct { uint32_t Data1; uint16_t Data2, Data3; uint8_t Data4[8]; } GUID
 enum { ASSEMBLY = 0x20, FILE_TABLE = 0x26, TABLES = 0x27 };
 
 typedef struct {
-    unsigned char *data; /* the whole file, with a null after it */
+    unsigned char *data; /* the whole file, with four nulls after it */
     uint32_t size;
     int pe32plus;
     uint16_t machine;
