@@ -569,14 +569,11 @@ namespace NetAssemblyInfo
                     // becomes null.
                     var dispenser = Activator.CreateInstance(Type.GetTypeFromCLSID(clsid, true)) as IMetaDataDispenser;
 
-                    var s = args[0];
-                    var flags = 0;
                     Object i;
                     var riid = new Guid("{EE62470B-E94B-424e-9B7C-2F00C9249F93}"); // IMetaDataAssemblyImport
-                    // The flags value 0 is ofRead, which opens the scope read-only. The riid value
-                    // must match the Guid on IMetaDataAssemblyImport, otherwise the cast that
-                    // follows fails.
-                    dispenser.OpenScope(s, (CorOpenFlags)(uint)flags, ref riid, out i);
+                    // ofRead opens the scope read-only. The riid value must match the Guid on
+                    // IMetaDataAssemblyImport, otherwise the cast that follows fails.
+                    dispenser.OpenScope(args[0], CorOpenFlags.ofRead, ref riid, out i);
 
                     var assemblyimport = (IMetaDataAssemblyImport)i;
 
