@@ -429,14 +429,14 @@ namespace NetAssemblyInfo
     internal class Program
     {
         /// <summary>
-        /// This returns an HRESULT, where zero means success. On success, i holds the identity of
-        /// the file's assembly.
+        /// This returns an HRESULT, where zero means success. On success, identity holds the
+        /// identity of the file's assembly.
         /// </summary>
         [DllImport("mscorwks.dll", CharSet = CharSet.Unicode, SetLastError = false)]
         public static extern int GetAssemblyIdentityFromFile(
             [MarshalAs(UnmanagedType.LPWStr), In] String wszAssemblyPath,
             [In] ref Guid riid,
-            out IReferenceIdentity i
+            out IReferenceIdentity identity
         );
 
         /// <summary>
@@ -478,17 +478,17 @@ namespace NetAssemblyInfo
             }
             else
             {
-                IReferenceIdentity i = null;
+                IReferenceIdentity identity = null;
                 Guid riid = ReferenceIdentityGuid;
-                hr = GetAssemblyIdentityFromFile(args[0], ref riid, out i);
+                hr = GetAssemblyIdentityFromFile(args[0], ref riid, out identity);
 
                 // Identity lines are printed only when the call succeeded and returned an object.
                 // If hr is zero but no identity comes back, the later steps still run.
-                if (hr == 0 && i != null)
+                if (hr == 0 && identity != null)
                 {
                     try
                     {
-                        var culture = i.GetAttribute(null, "Culture");
+                        var culture = identity.GetAttribute(null, "Culture");
                         // A missing Culture attribute means the assembly is culture-neutral, so
                         // "neutral" is printed instead of an empty line.
                         if (culture == null)
@@ -500,9 +500,9 @@ namespace NetAssemblyInfo
                             Console.Out.WriteLine(culture);
                         }
 
-                        Console.Out.WriteLine(i.GetAttribute(null, "Name"));
-                        Console.Out.WriteLine(i.GetAttribute(null, "ProcessorArchitecture"));
-                        var pkt = i.GetAttribute(null, "PublicKeyToken");
+                        Console.Out.WriteLine(identity.GetAttribute(null, "Name"));
+                        Console.Out.WriteLine(identity.GetAttribute(null, "ProcessorArchitecture"));
+                        var pkt = identity.GetAttribute(null, "PublicKeyToken");
                         // A missing token and the value "neutral" are both printed as "null", so
                         // an unsigned assembly always shows the same text. A real token is printed
                         // in upper case using invariant casing, so the output does not depend on
@@ -516,7 +516,7 @@ namespace NetAssemblyInfo
                             Console.Out.WriteLine(pkt.ToUpper(CultureInfo.InvariantCulture));
                         }
 
-                        Console.Out.WriteLine(i.GetAttribute(null, "Version"));
+                        Console.Out.WriteLine(identity.GetAttribute(null, "Version"));
 
                     }
                     catch (COMException e)
@@ -569,13 +569,13 @@ namespace NetAssemblyInfo
                     // becomes null.
                     var dispenser = Activator.CreateInstance(Type.GetTypeFromCLSID(clsid, true)) as IMetaDataDispenser;
 
-                    Object i;
+                    Object scope;
                     var riid = new Guid("{EE62470B-E94B-424e-9B7C-2F00C9249F93}"); // IMetaDataAssemblyImport
                     // ofRead opens the scope read-only. The riid value must match the Guid on
                     // IMetaDataAssemblyImport, otherwise the cast that follows fails.
-                    dispenser.OpenScope(args[0], CorOpenFlags.ofRead, ref riid, out i);
+                    dispenser.OpenScope(args[0], CorOpenFlags.ofRead, ref riid, out scope);
 
-                    var assemblyimport = (IMetaDataAssemblyImport)i;
+                    var assemblyimport = (IMetaDataAssemblyImport)scope;
 
                     var fileEnum = IntPtr.Zero;
                     const uint kMax = 256;
@@ -593,13 +593,13 @@ namespace NetAssemblyInfo
                             StringBuilder fileName = new StringBuilder(256);
 
                             IntPtr pbHashValue = IntPtr.Zero;
-                            uint cchHashValue;
+                            uint cbHashValue;
                             uint cchName;
-                            CorFileFlags flags0;
+                            CorFileFlags fileFlags;
                             // The file name is cut to the StringBuilder's capacity of 256. cchName
                             // gives the full length, but it is not checked. The hash value and the
                             // flags are read and then ignored.
-                            assemblyimport.GetFileProps(rFiles[j], fileName, (uint)fileName.Capacity, out cchName, out pbHashValue, out cchHashValue, out flags0);
+                            assemblyimport.GetFileProps(rFiles[j], fileName, (uint)fileName.Capacity, out cchName, out pbHashValue, out cbHashValue, out fileFlags);
 
                             Console.Out.WriteLine();
                             Console.Out.Write(fileName.ToString());
